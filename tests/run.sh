@@ -3,6 +3,12 @@
 # that Main rejects with exit code 2.
 cd "$(dirname "$0")/.."
 exe=src/bin/Release/net48/UpdateShutdown.exe
+# Mono exits with 2 as well when it cannot open the exe, so a missing build must not pass.
+if [ ! -f "$exe" ]; then
+    echo "$exe is missing: build it first"
+    echo "0 passed, 1 failed"
+    exit 1
+fi
 passed=0
 failed=0
 
